@@ -1,0 +1,57 @@
+// Stand-in for Unity's audio (AudioClip, AudioSource, AudioMixer, AudioMixerGroup): nothing is
+// heard here, so each sound played prints one line: "[audio] <object>: <clip> pitch <p>".
+using System;
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
+
+    public class AudioMixer : Object
+    {
+        public AudioMixerGroup[] m_groups = new AudioMixerGroup[0];
+        public AudioMixerGroup[] FindMatchingGroups(string subPath)
+            => Array.FindAll(m_groups, g => g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0);
+    }
+}
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
+    public class AudioClip : Object
+    {
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        private float[] m_data;
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
+
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            Array.Copy(data, 0, m_data, offsetSamples * channels, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
+            return true;
+        }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public bool playOnAwake = true;
+        public float volume = 1f, pitch = 1f, spatialBlend, maxDistance = 500f, minDistance = 1f, reverbZoneMix = 1f, dopplerLevel = 1f;
+        public AudioRolloffMode rolloffMode;
+        public Audio.AudioMixerGroup outputAudioMixerGroup;
+
+        private void OnEnable() { if (playOnAwake && clip != null) Play(); }
+
+        public void Play() => PlayOneShot(clip);
+        public void Stop() { }
+        public void PlayOneShot(AudioClip clip)
+        {
+            if (clip == null) return;
+            Console.WriteLine("[audio] " + name + ": " + clip.name + " pitch " + pitch.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
+        }
+    }
+}
