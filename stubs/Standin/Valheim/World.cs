@@ -44,7 +44,7 @@ public class ZoneSystem : MonoBehaviour
         return d <= floorRadius ? floor : Mathf.Lerp(floor, 32f, (d - floorRadius) / bankWidth);
     }
 
-    internal static float Ground(Vector3 p) => Mathf.Min(Bowl(p, Puddle, 3f, 29.8f, 1.5f), Bowl(p, Lake, 15f, 24f, 26f));
+    internal static float Ground(Vector3 p) => Mathf.Min(Bowl(p, Puddle, 3f, 29.8f, 5f), Bowl(p, Lake, 15f, 24f, 26f));
 }
 
 public class EnvMan : MonoBehaviour
