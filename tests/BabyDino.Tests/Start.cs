@@ -57,6 +57,26 @@ namespace BabyDino.Tests
         /// <summary>The output after the echo of the given command.</summary>
         public static string After(this string output, string command) => output.Substring(output.IndexOf("> " + command, StringComparison.Ordinal));
 
+        /// <summary>The output before the echo of the given command.</summary>
+        public static string Until(this string output, string command) => output.Substring(0, output.IndexOf("> " + command, StringComparison.Ordinal));
+
         public static IEnumerable<Match> All(this string output, string pattern) => Regex.Matches(output, pattern).Cast<Match>();
+
+        /// <summary>"wait step;status" over the given seconds.</summary>
+        public static string Sampled(float seconds, float step = 0.25f)
+            => string.Join(";", Enumerable.Repeat(FormattableString.Invariant($"wait {step};status"), (int)Math.Round(seconds / step)));
+
+        public record Sample(float X, float Y, float Z, string Clip, string Material, bool Local)
+        {
+            public float DistanceTo(float x, float z) => MathF.Sqrt((X - x) * (X - x) + (Z - z) * (Z - z));
+        }
+
+        /// <summary>Each status line of the named dino, in order.</summary>
+        public static List<Sample> Samples(this string output, string name = "BabyDino(Clone)")
+            => output.All(@"\[status\] " + Regex.Escape(name) + @" at \((\S+), (\S+), (\S+)\) clip (.*?) material (\S+) .*\((local|peer copy)\)")
+                .Select(m => new Sample(F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value), m.Groups[4].Value, m.Groups[5].Value, m.Groups[6].Value == "local"))
+                .ToList();
+
+        public static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
     }
 }
