@@ -77,6 +77,12 @@ namespace BabyDino.Tests
                 .Select(m => new Sample(F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value), m.Groups[4].Value, m.Groups[5].Value, m.Groups[6].Value == "local"))
                 .ToList();
 
+        public record Step(string Events, Sample Dino);
+
+        /// <summary>One step for each "wait" followed by a status: what happened during it, and the dino's status after it.</summary>
+        public static List<Step> Steps(this string output)
+            => output.Split("> wait ").Skip(1).Select(c => new Step(c.Split("> status")[0], c.Samples().FirstOrDefault())).Where(s => s.Dino != null).ToList();
+
         public static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
     }
 }

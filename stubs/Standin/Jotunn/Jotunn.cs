@@ -128,9 +128,7 @@ namespace Jotunn.Managers
             var source = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(baseName) : null;
             if (source == null) return null;
             if (m_holder == null) { m_holder = new GameObject("_JotunnPrefabs"); m_holder.SetActive(false); }
-            var clone = Engine.Clone(source, m_holder.transform);
-            clone.name = name;
-            return clone;
+            return Engine.Clone(source, m_holder.transform, null, null, name);
         }
     }
 

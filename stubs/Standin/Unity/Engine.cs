@@ -277,10 +277,7 @@ namespace UnityEngine
                 copy.name = so.name + "(Clone)";
                 return copy;
             }
-            var go = (GameObject)original;
-            var clone = Clone(go, null, position, rotation);
-            clone.name = go.name + "(Clone)";
-            return clone;
+            return Clone((GameObject)original, null, position, rotation, original.name + "(Clone)");
         }
 
         /// <summary>
@@ -288,10 +285,11 @@ namespace UnityEngine
         /// [SerializeField] fields only), references into the tree remapped to the clones. The
         /// clone's components wake when it is active in the hierarchy.
         /// </summary>
-        public static GameObject Clone(GameObject original, Transform parent, Vector3? position = null, Quaternion? rotation = null)
+        public static GameObject Clone(GameObject original, Transform parent, Vector3? position, Quaternion? rotation, string name)
         {
             var map = new Dictionary<Object, Object>();
             var clone = CloneTree(original, map);
+            clone.name = name;
             clone.transform.SetParent(parent, false);
             if (position.HasValue) clone.transform.position = position.Value;
             if (rotation.HasValue) clone.transform.rotation = rotation.Value;
