@@ -128,10 +128,6 @@ namespace BepInEx.Configuration
 {
     public class ConfigEntry<T>
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
-        public string Description { get; internal set; }
-        public T DefaultValue { get; internal set; }
         public T Value { get; set; }
     }
 
@@ -164,7 +160,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (m_read.TryGetValue(section + "\n" + key, out var text))
             {
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
@@ -178,7 +174,7 @@ namespace BepInEx.Configuration
         private static string TypeName(Type t) => t == typeof(bool) ? "Boolean" : t == typeof(int) ? "Int32" : t == typeof(float) ? "Single" : t.Name;
         private static string Text(object v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture);
 
-        public void Save()
+        private void Save()
         {
             var sb = new StringBuilder();
             sb.Append("## Settings file was created by plugin ").Append(m_owner.Name).Append(" v").Append(m_owner.Version).AppendLine();

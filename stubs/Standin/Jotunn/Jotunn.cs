@@ -160,7 +160,7 @@ namespace Jotunn.Managers
             foreach (var s in cfg.m_spawns)
                 SpawnSystem.s_spawnData.Add(new SpawnSystem.SpawnData
                 {
-                    m_name = s.Name, m_prefab = prefab, m_biome = s.Biome, m_maxSpawned = s.MaxSpawned,
+                    m_prefab = prefab, m_biome = s.Biome, m_maxSpawned = s.MaxSpawned,
                     m_spawnChance = s.SpawnChance, m_spawnInterval = s.SpawnInterval, m_spawnDistance = s.SpawnDistance,
                     m_minSpawnRadius = s.MinSpawnRadius, m_maxSpawnRadius = s.MaxSpawnRadius,
                     m_spawnAtDay = s.SpawnAtDay, m_spawnAtNight = s.SpawnAtNight,

@@ -20,18 +20,15 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        private int m_channels;
         private float[] m_data;
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name, m_channels = channels, m_data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, m_data, offsetSamples * channels, Math.Min(data.Length, m_data.Length - offsetSamples * channels));
+            Array.Copy(data, 0, m_data, offsetSamples * m_channels, Math.Min(data.Length, m_data.Length - offsetSamples * m_channels));
             return true;
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop, Time, Random, Application and Debug, which cannot run here.
+// Stand-in for Unity's player loop, Time, Random and Application, which cannot run here.
 // Engine is the stand-in's own frame driver that the start calls: a fixed step of 1/30 s; each
 // frame Start, Update, coroutines, LateUpdate, then pending destroys. Message methods (Awake,
 // OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) are found by name as Unity does.
@@ -21,12 +21,6 @@ namespace UnityEngine
             Console.WriteLine("[" + (type == LogType.Warning ? "Warning" : "Error").PadRight(7) + ":" + "Unity Log".PadLeft(10) + "] " + condition);
             logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
         }
-    }
-
-    public static class Debug
-    {
-        public static void LogError(object message) => Application.Log(message?.ToString(), Environment.StackTrace, LogType.Error);
-        public static void LogException(Exception e) => Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
     }
 
     public static class Time
@@ -142,7 +136,7 @@ namespace UnityEngine
         }
 
         /// <summary>An exception thrown by a callback is logged as Unity logs it; the frame goes on.</summary>
-        public static void LogException(Exception e) => Debug.LogException(e);
+        private static void LogException(Exception e) => Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
 
         internal static void Wake(Component c)
         {

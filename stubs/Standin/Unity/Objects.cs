@@ -31,7 +31,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value; }
         public int GetInstanceID() => m_id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => m_id;
 
@@ -64,7 +63,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -75,7 +73,6 @@ namespace UnityEngine
 
         internal void Attach(Component c) { c.m_go = this; m_components.Add(c); }
 
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -157,7 +154,6 @@ namespace UnityEngine
         public override string name { get => m_go.name; set => m_go.name = value; }
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(string type) => m_go.GetComponent(type);
-        public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
@@ -200,8 +196,6 @@ namespace UnityEngine
         internal Vector3 m_localScale = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)

@@ -125,8 +125,7 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public long GetPlayerID() => GetZDOOwnerId();
-    private long GetZDOOwnerId() => m_nview != null && m_nview.IsValid() ? 1000 + m_nview.GetZDO().m_uid.ID : 0;
+    public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid.ID : 0;
     public SEMan GetSEMan() => m_seman;
     public override bool IsPlayer() => true;
     public void Message(MessageHud.MessageType type, string msg) => Console.WriteLine("[msg] " + type + ": " + msg);

@@ -112,7 +112,6 @@ public class ZNetScene : MonoBehaviour
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p && p.name == name);
     public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p && Hash(p.name) == hash);
 
-    internal IEnumerable<ZNetView> Instances => m_instances.Values;
 
     internal static string PrefabName(GameObject go)
     {

@@ -12,7 +12,7 @@ using UnityEngine.Rendering;
 public static class World
 {
     /// <summary>The joined peer's session, and its copies of the creatures.</summary>
-    public const long PeerSession = 2;
+    private const long PeerSession = 2;
     public static readonly List<GameObject> PeerCopies = new List<GameObject>();
 
     private static GameObject s_prefabs;
@@ -163,7 +163,7 @@ public static class World
         private void Update()
         {
             var hashes = CreatureManager.Instance.m_creatures.ConvertAll(c => ZNetScene.Hash(c.Prefab.name));
-            foreach (var view in new List<ZNetView>(ZNetScene.instance.Instances))
+            foreach (var view in new List<ZNetView>(ZNetScene.instance.m_instances.Values))
             {
                 var zdo = view ? view.GetZDO() : null;
                 if (zdo == null || !hashes.Contains(zdo.GetPrefab()) || !m_copied.Add(zdo)) continue;

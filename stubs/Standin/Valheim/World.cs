@@ -85,7 +85,6 @@ public class SpawnSystem : MonoBehaviour
 {
     public class SpawnData
     {
-        public string m_name = "";
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
         public int m_maxSpawned = 1;
@@ -130,7 +129,7 @@ public class SpawnSystem : MonoBehaviour
     {
         var list = new List<GameObject>();
         int hash = ZNetScene.Hash(prefab.name);
-        foreach (var v in ZNetScene.instance.Instances)
+        foreach (var v in ZNetScene.instance.m_instances.Values)
             if (v && v.GetZDO().GetPrefab() == hash) list.Add(v.gameObject);
         return list;
     }
