@@ -39,8 +39,8 @@ namespace BabyDino.Tests
         public void Gifts_the_berry_of_the_players_biome()
         {
             var settings = Dino(("CuriosityPlayerChance", 100), ("GiftChance", 100));
-            Assert.Matches(@"\[item\] Raspberry x1 dropped at \(0\.0, 32\.3, 1\.1\)", Run("wait 30", settings));
-            Assert.Matches(@"\[item\] Blueberry x1 dropped at \(120\.0, 32\.3, 1\.1\)", Run("player 120 0;wait 30", settings));
+            Assert.Matches(@"\[item\] Raspberry dropped at \(0\.0, 32\.3, 1\.1\)", Run("wait 30", settings));
+            Assert.Matches(@"\[item\] Blueberry dropped at \(120\.0, 32\.3, 1\.1\)", Run("player 120 0;wait 30", settings));
         }
 
         [Fact]
@@ -64,7 +64,7 @@ namespace BabyDino.Tests
         public void Forages_the_berry_bush_once()
         {
             string output = Run("wait 120", Dino(("CuriosityPickableChance", 100)));
-            Assert.Single(output.All(@"\[item\] Raspberry x1 dropped at \(6\.0, 32\.3, 5\.0\)"));
+            Assert.Single(output.All(@"\[item\] Raspberry dropped at \(6\.0, 32\.3, 5\.0\)"));
         }
 
         [Fact]
@@ -87,6 +87,11 @@ namespace BabyDino.Tests
             Assert.Contains(clips[sit + 1], new[] { "sit idle", "sit idle2" });
             Assert.Equal(new[] { "burns out", "stand up", "idle look" }, clips.Skip(sit + 2).Take(3));
             Assert.Contains("warming up at (-6.0, 32.0, 6.0)", output);
+
+            string shortWarm = Run("wait 60", Dino(("CuriosityFireChance", 100), ("FireWarmSecondsMin", 5), ("FireWarmSecondsMax", 5)), verbose: true);
+            Assert.Matches(@"anim: sit idle2? loop.*\n(.*\n)*.*anim: stand up loop", shortWarm);
+            Assert.DoesNotContain("burns out", shortWarm);
+            Assert.DoesNotContain("anim: idle look", shortWarm.Substring(0, shortWarm.IndexOf("anim: stand up") + 200));
         }
 
         [Fact]

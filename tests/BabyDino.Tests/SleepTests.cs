@@ -67,7 +67,7 @@ namespace BabyDino.Tests
         {
             var samples = Run(Sampled(60, 0.1f), Dino(Stay)).Samples();
             int shut = samples.Count(s => s.Material == "BabyDinoMatSleep");
-            Assert.InRange(shut, 5, 40);
+            Assert.InRange(shut, 10, 50);
             Assert.DoesNotContain(samples, s => s.Clip.StartsWith("sleep"));
             Assert.DoesNotContain(Run(Sampled(60, 0.1f), Dino(Stay, NoBlink)).Samples(), s => s.Material == "BabyDinoMatSleep");
         }

@@ -79,7 +79,7 @@ public class ItemDrop : MonoBehaviour
     public static void OnCreateNew(ItemDrop item, bool fromLoad)
     {
         if (fromLoad) return;
-        Console.WriteLine("[item] " + ZNetScene.PrefabName(item.gameObject) + " x" + item.m_itemData.m_stack + " dropped at " + item.transform.position.ToString("F1"));
+        Console.WriteLine("[item] " + ZNetScene.PrefabName(item.gameObject) + (item.m_itemData.m_stack > 1 ? " x" + item.m_itemData.m_stack : "") + " dropped at " + item.transform.position.ToString("F1"));
     }
 }
 
