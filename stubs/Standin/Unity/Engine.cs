@@ -58,7 +58,7 @@ namespace UnityEngine
         }
         private sealed class Life
         {
-            public bool Awake, Started;
+            public bool Started;
         }
 
         internal static readonly List<GameObject> s_objects = new List<GameObject>();
@@ -142,7 +142,7 @@ namespace UnityEngine
         {
             if (c is Transform) return;
             if (s_life.ContainsKey(c)) { if (IsEnabled(c)) Call(c, Get(c).OnEnable); return; }
-            s_life[c] = new Life { Awake = true };
+            s_life[c] = new Life();
             s_live.Add(c);
             Call(c, Get(c).Awake);
             if (!c.m_destroyed && IsEnabled(c) && c.gameObject.activeInHierarchy) Call(c, Get(c).OnEnable);

@@ -195,7 +195,7 @@ namespace UnityEngine
         internal Quaternion m_localRotation = Quaternion.identity;
         internal Vector3 m_localScale = Vector3.one;
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
