@@ -61,20 +61,24 @@ namespace BabyDino.Tests
         }
 
         [Fact]
-        public void Forages_the_berry_bush_once()
+        public void Forages_the_berry_bush()
         {
-            string output = Run("wait 120", Dino(("CuriosityPickableChance", 100)));
-            Assert.Single(output.All(@"\[item\] Raspberry dropped at \(6\.0, 32\.3, 5\.0\)"));
+            var steps = Run(Sampled(60), Dino(("CuriosityPickableChance", 100))).Steps();
+            var pick = steps.First(s => s.Events.Contains("[item] Raspberry dropped at (6.0, 32.3, 5.0)"));
+            Assert.True(pick.Dino.DistanceTo(6, 5) <= 1.6f);
+            Assert.Equal("idle2", pick.Dino.Clip);
         }
 
         [Fact]
         public void Sniffs_at_objects_and_not_the_same_one_again_within_a_minute()
         {
-            var looks = Run(Sampled(90), Dino(("CuriosityObjectChance", 100))).Samples()
-                .Where(s => s.Clip == "idle2").Select(s => s.DistanceTo(5, -5) < 3.4f ? "stone" : s.DistanceTo(-5, -4) < 3.4f ? "bush" : "?").ToList();
-            var visits = looks.Where((l, i) => i == 0 || l != looks[i - 1]).ToList();
-            Assert.True(visits.Count >= 3, string.Join(",", looks));
+            // A visit is a run of "idle2"; any other clip between two runs parts them.
+            var samples = Run(Sampled(90), Dino(("CuriosityObjectChance", 100))).Samples();
+            var visits = samples.Where((s, i) => s.Clip == "idle2" && (i == 0 || samples[i - 1].Clip != "idle2"))
+                .Select(s => s.DistanceTo(5, -5) < 3.4f ? "stone" : s.DistanceTo(-5, -4) < 3.4f ? "bush" : "?").ToList();
+            Assert.True(visits.Count >= 3, string.Join(",", visits));
             Assert.DoesNotContain("?", visits);
+            for (int i = 1; i < visits.Count; i++) Assert.NotEqual(visits[i - 1], visits[i]);
         }
 
         [Fact]

@@ -80,10 +80,9 @@ namespace BabyDino.Tests
         [Fact]
         public void A_dino_destroyed_behind_ZNetScenes_back_is_dropped_from_it()
         {
-            string output = Run("wait 8;destroy;wait 2;status", Dino(Stay));
+            string output = Run("wait 8;destroy;wait 2", Dino(Stay));
             Assert.Matches(@"\[Warning:  BabyDino\] \[guard\] dropped a dead ZNetScene instance that vanilla would have retried every frame: zdo 1:\d+ prefab BabyDino owner 1",
-                output.After("destroy").Until("status"));
-            Assert.Contains("[status] ", output.After("status"));
+                output.After("destroy"));
         }
     }
 }

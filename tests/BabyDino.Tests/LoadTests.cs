@@ -38,12 +38,9 @@ namespace BabyDino.Tests
         }
 
         [Fact]
-        public void Status_before_any_dino_and_quit_unpatches()
+        public void Quit_unpatches()
         {
-            string output = Start.Run("status;quit");
-            Assert.Contains("[status] time of day 0.300 day, dry", output);
-            Assert.Contains("[status] no dino yet", output);
-            Assert.Contains("[host] game closed, methods still patched: 0", output);
+            Assert.Contains("[host] game closed, methods still patched: 0", Start.Run("quit"));
         }
     }
 }

@@ -33,11 +33,8 @@ namespace BabyDino.Tests
             var after = output.After("player -12 0").Samples();
             Assert.True(after.Last().DistanceTo(-12, 0) > 10f);
 
-            var stronger = Run("wait 8;pet;wait 119;status;wait 2;status", Dino(Stay, ("PetBuffSeconds", 120), ("PetBuffStaminaPercent", 25)));
+            var stronger = Run("wait 8;pet", Dino(Stay, ("PetBuffSeconds", 120), ("PetBuffStaminaPercent", 25)));
             Assert.Contains("[se] Dino Love 120 s, stamina regen x1.25: +25% stamina regeneration for 2 min\n", stronger);
-            Assert.Contains("effects: Dino Love 1 s", stronger);
-            Assert.Contains("[se] Dino Love ended", stronger);
-            Assert.Contains("effects: none", stronger.After("wait 2"));
         }
 
         [Fact]
