@@ -22,6 +22,7 @@ namespace BabyDino.Tests
             var settings = Dino(Stay, ("PetFollowSecondsMin", 12), ("PetFollowSecondsMax", 12));
             string output = Run("wait 8;pet;wait 1;status;player 12 0;" + Sampled(10) + ";player -12 0;" + Sampled(15), settings);
             Assert.Contains("[se] Dino Love 300 s, stamina regen x1.10: +10% stamina regeneration for 5 min\n", output);
+            Assert.Contains("[msg] TopLeft: Dino Love", output);
             Assert.Contains("[msg] Center: Mrauw!", output);
             Assert.Matches(@"\[fx\] vfx_boar_love at .* on BabyDino\(Clone\)", output);
             Assert.Contains("effects: Dino Love 299 s, stats: Feeds 1", output);

@@ -6,11 +6,10 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
 
+    // The world has no master mixer; this one has no groups.
     public class AudioMixer : Object
     {
-        public AudioMixerGroup[] m_groups = new AudioMixerGroup[0];
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-            => Array.FindAll(m_groups, g => g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0);
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
     }
 }
 
@@ -20,17 +19,10 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        private int m_channels;
-        private float[] m_data;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, m_channels = channels, m_data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name };
 
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(data, 0, m_data, offsetSamples * m_channels, Math.Min(data.Length, m_data.Length - offsetSamples * m_channels));
-            return true;
-        }
+        public bool SetData(float[] data, int offsetSamples) => true;
     }
 
     public class AudioSource : Behaviour

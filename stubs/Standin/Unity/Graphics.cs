@@ -30,17 +30,7 @@ namespace UnityEngine
         public Bounds bounds;
 
         public void RecalculateTangents() { }
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = new Bounds(); return; }
-            Vector3 lo = vertices[0], hi = vertices[0];
-            foreach (var v in vertices)
-            {
-                lo = new Vector3(Mathf.Min(lo.x, v.x), Mathf.Min(lo.y, v.y), Mathf.Min(lo.z, v.z));
-                hi = new Vector3(Mathf.Max(hi.x, v.x), Mathf.Max(hi.y, v.y), Mathf.Max(hi.z, v.z));
-            }
-            bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
-        }
+        public void RecalculateBounds() { }
     }
 
     public enum TextureFormat { RGBA32 = 4 }

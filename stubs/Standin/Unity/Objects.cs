@@ -31,8 +31,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value; }
         public int GetInstanceID() => m_id;
-        public override bool Equals(object other) => ReferenceEquals(this, other);
-        public override int GetHashCode() => m_id;
 
         // Unity's comparison: a destroyed object equals null.
         public static bool operator ==(Object x, Object y)
@@ -154,7 +152,6 @@ namespace UnityEngine
         public override string name { get => m_go.name; set => m_go.name = value; }
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public Component GetComponent(string type) => m_go.GetComponent(type);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
     }

@@ -12,32 +12,22 @@ namespace UnityEngine
 
     public class AnimationCurve
     {
-        public float t0, v0, t1, v1;
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve { t0 = timeStart, v0 = valueStart, t1 = timeEnd, v1 = valueEnd };
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve();
     }
 
     public struct GradientColorKey
     {
-        public Color color; public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -51,22 +41,21 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            public float constant, multiplier; public AnimationCurve curve;
-            public MinMaxCurve(float constant) { this.constant = constant; multiplier = 1f; curve = null; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { constant = multiplier; this.multiplier = multiplier; this.curve = curve; }
+            public float constant;
+            public MinMaxCurve(float constant) { this.constant = constant; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { constant = multiplier; }
         }
 
         public struct MinMaxGradient
         {
-            public Color color; public Gradient gradient;
-            public MinMaxGradient(Gradient gradient) { this.gradient = gradient; color = Color.white; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient { color = color };
+            public MinMaxGradient(Gradient gradient) { }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient();
         }
 
         public struct Burst
         {
-            public float time; public short count;
-            public Burst(float time, short count) { this.time = time; this.count = count; }
+            public short count;
+            public Burst(float time, short count) { this.count = count; }
         }
 
         public class MainModule

@@ -109,6 +109,7 @@ public class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
+        m_seman.m_character = this;
         s_players.Add(this);
     }
 
@@ -163,10 +164,11 @@ public class SE_Stats : StatusEffect
     public float m_staminaRegenMultiplier = 1f;
 }
 
-/// <summary>The player's status effects: each runs for its time, then is dropped.</summary>
+/// <summary>The player's status effects: each shows its start message, runs for its time, then is dropped.</summary>
 public class SEMan
 {
     private readonly List<KeyValuePair<StatusEffect, float>> m_effects = new List<KeyValuePair<StatusEffect, float>>();
+    internal Player m_character;
 
     public IEnumerable<KeyValuePair<StatusEffect, float>> Effects => m_effects;
 
@@ -179,6 +181,7 @@ public class SEMan
         if (at >= 0) m_effects[at] = entry; else m_effects.Add(entry);
         string stats = copy is SE_Stats st ? ", stamina regen x" + st.m_staminaRegenMultiplier.ToString("F2", CultureInfo.InvariantCulture) : "";
         Console.WriteLine("[se] " + copy.m_name + " " + copy.m_ttl.ToString("0", CultureInfo.InvariantCulture) + " s" + stats + ": " + copy.m_tooltip);
+        if (copy.m_startMessage.Length > 0) m_character.Message(copy.m_startMessageType, copy.m_startMessage);
         return copy;
     }
 

@@ -25,7 +25,6 @@ public static class World
                                   typeof(Pathfinding), typeof(SpawnSystem), typeof(AudioMan), typeof(DreamTexts) })
             main.AddComponent(t);
         var sfx = new AudioMixerGroup { name = "SFX" };
-        AudioMan.instance.m_masterMixer = new AudioMixer { name = "Master", m_groups = new[] { new AudioMixerGroup { name = "Master" }, sfx } };
 
         var dreams = main.GetComponent<DreamTexts>();
         string[] lines =
@@ -46,8 +45,7 @@ public static class World
             ("_MainTex", ShaderPropertyType.Texture, null), ("_BumpMap", ShaderPropertyType.Texture, null),
             ("_EmissionMap", ShaderPropertyType.Texture, null), ("_Color", ShaderPropertyType.Color, Color.white),
             ("_EmissionColor", ShaderPropertyType.Color, Color.black), ("_Cutoff", ShaderPropertyType.Range, 0.5f),
-            ("_Glossiness", ShaderPropertyType.Float, 0.5f), ("_Metallic", ShaderPropertyType.Float, 0f),
-            ("_Hue", ShaderPropertyType.Float, 0.1f), ("_Saturation", ShaderPropertyType.Float, 0.2f), ("_Value", ShaderPropertyType.Float, 0.3f));
+            ("_Glossiness", ShaderPropertyType.Float, 0.5f), ("_Metallic", ShaderPropertyType.Float, 0f));
         var particles = new Shader("Particles/Standard Unlit",
             ("_MainTex", ShaderPropertyType.Texture, null), ("_Color", ShaderPropertyType.Color, Color.white));
 
@@ -105,8 +103,8 @@ public static class World
         scene.m_prefabs.AddRange(new[] { neck, boar, player, projectile, raspberry, bush, fire, shrub, stone, ripple,
             Effect("vfx_boar_love"), Sound("sfx_footstep_water"), Sound("sfx_land_water") });
         var db = ObjectDB.instance;
-        db.m_items.AddRange(new[] { raspberry, Item("Blueberry"), Item("Cloudberry"), stone });
-        foreach (var se in new[] { "Rested", "Warm" })
+        db.m_items.AddRange(new[] { raspberry, Item("Blueberry"), stone });
+        foreach (var se in new[] { "Rested" })
         {
             var effect = ScriptableObject.CreateInstance<SE_Stats>();
             effect.name = se;

@@ -18,7 +18,6 @@ public interface Hoverable
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 [Serializable]
