@@ -94,7 +94,6 @@ namespace BepInEx
                 Plugins.Add((BaseUnityPlugin)manager.AddComponent(found[ready]));
                 loaded.Add(ready);
             }
-            Log.LogMessage("Chainloader startup complete");
         }
 
         private static IEnumerable<string> Deps(Type t) => t.GetCustomAttributes<BepInDependency>().Select(d => d.DependencyGUID);
@@ -103,7 +102,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     /// <summary>Prints as BepInEx's console does; debug lines are not shown there by default.</summary>
     public class ManualLogSource
@@ -117,7 +116,6 @@ namespace BepInEx.Logging
             Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
         }
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);

@@ -6,10 +6,10 @@ namespace UnityEngine.Audio
 {
     public class AudioMixerGroup : Object { }
 
-    // The world has no master mixer; this one has no groups.
+    // The world has no master mixer (AudioMan.m_masterMixer stays null), so nothing reaches this.
     public class AudioMixer : Object
     {
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => throw new NotSupportedException("the world has no master mixer");
     }
 }
 
@@ -22,7 +22,7 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name };
 
-        public bool SetData(float[] data, int offsetSamples) => true;
+        public void SetData(float[] data, int offsetSamples) { }
     }
 
     public class AudioSource : Behaviour
