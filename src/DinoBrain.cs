@@ -47,8 +47,7 @@ namespace DinoValheim
         private float nextHelloPoll;
         private bool helloPending;
         private bool napping;
-        private Character helloFrom;
-        private int helloSeen;
+        private readonly Dictionary<Character, int> helloSeen = new Dictionary<Character, int>();
         private float nextGiftTime;
         private float nextFireTime;
         private float nextSleepTime;
@@ -784,8 +783,7 @@ namespace DinoValheim
         {
             greeter = FindHello(out int count);
             if (greeter == null) return false;
-            helloFrom = greeter;
-            helloSeen = count;
+            helloSeen[greeter] = count;
             // Clears the cached flag at once. Otherwise a still-cached true would end
             // AnswerHello's first Wait or approach before the next poll.
             helloPending = false;
@@ -793,7 +791,7 @@ namespace DinoValheim
         }
 
         // The nearest living dino within HelloRange with a hello count that hasn't been answered yet:
-        // either a different greeter than last time or a new count from the same one.
+        // a count above the one last seen from that dino.
         private Character FindHello(out int count)
         {
             count = 0;
@@ -816,11 +814,12 @@ namespace DinoValheim
                 ZDO zdo = v.GetZDO();
                 if (zdo == null) continue;
                 int n = zdo.GetInt(HelloKey, 0);
+                // The count a dino has when first seen is from hellos made before, so it is only
+                // remembered; a rise above the count seen last from that dino is a new hello.
+                if (!helloSeen.TryGetValue(c, out int seen)) { helloSeen[c] = n; continue; }
                 // Zero means this dino has never greeted anyone, so there is nothing to answer.
                 if (n <= 0) continue;
-                // Only the last greeter and its count are remembered. The same count from that
-                // dino is skipped; any count from a different dino counts as new.
-                if (helloFrom != null && c == helloFrom && n == helloSeen) continue;
+                if (n == seen) continue;
                 bestDist = d2;
                 best = c;
                 count = n;

@@ -225,7 +225,7 @@ namespace DinoValheim
                 bool mentionsDino = MentionsDino(condition) || MentionsDino(stackTrace);
                 // The count includes lines that are suppressed below, so it shows the real number
                 // of errors and not only the written ones.
-                _exceptionCount++;
+                Interlocked.Increment(ref _exceptionCount);
 
                 // Reported only once per session. Later matching lines are still written like any
                 // other line.
@@ -244,39 +244,44 @@ namespace DinoValheim
 
                 DateTime now = DateTime.UtcNow;
                 DateTime nowLocal = DateTime.Now;
-                if (!mentionsDino)
+                // Lines arrive from several threads, so the window, the suppressed count and the
+                // entry that reports them are handled under the shared lock.
+                lock (Sync)
                 {
-                    // A non-dino line within one second of the last written line is only counted.
-                    // Dino lines skip this check but still restart the window.
-                    if ((now - _lastErrorWrite).TotalSeconds < 1d)
+                    if (!mentionsDino)
                     {
-                        _suppressedErrors++;
-                        return;
+                        // A non-dino line within one second of the last written line is only counted.
+                        // Dino lines skip this check but still restart the window.
+                        if ((now - _lastErrorWrite).TotalSeconds < 1d)
+                        {
+                            _suppressedErrors++;
+                            return;
+                        }
                     }
-                }
-                _lastErrorWrite = now;
+                    _lastErrorWrite = now;
 
-                var sb = new StringBuilder();
-                sb.Append('[').Append(nowLocal.ToString("HH:mm:ss.fff")).Append("] ")
-                  .Append(type).Append(mentionsDino ? "  *** DINO ***" : "  other")
-                  .Append("   stage: ").Append(_stage).AppendLine();
-                sb.AppendLine(condition);
-                if (!string.IsNullOrEmpty(stackTrace))
-                {
-                    sb.AppendLine(stackTrace);
-                }
-                sb.AppendLine("-- dinos alive: " + DinoRegistry.Count + ", exceptions logged: " + _exceptionCount);
+                    var sb = new StringBuilder();
+                    sb.Append('[').Append(nowLocal.ToString("HH:mm:ss.fff")).Append("] ")
+                      .Append(type).Append(mentionsDino ? "  *** DINO ***" : "  other")
+                      .Append("   stage: ").Append(_stage).AppendLine();
+                    sb.AppendLine(condition);
+                    if (!string.IsNullOrEmpty(stackTrace))
+                    {
+                        sb.AppendLine(stackTrace);
+                    }
+                    sb.AppendLine("-- dinos alive: " + DinoRegistry.Count + ", exceptions logged: " + _exceptionCount);
 
-                // The suppressed count is reported with the next written line and then reset, so
-                // each count covers the lines since the previous write.
-                if (_suppressedErrors > 0)
-                {
-                    sb.AppendLine("-- suppressed " + _suppressedErrors + " further non-dino lines in the last second");
-                    _suppressedErrors = 0;
-                }
-                sb.AppendLine("-- last stages: " + BreadcrumbLine());
+                    // The suppressed count is reported with the next written line and then reset, so
+                    // each count covers the lines since the previous write.
+                    if (_suppressedErrors > 0)
+                    {
+                        sb.AppendLine("-- suppressed " + _suppressedErrors + " further non-dino lines in the last second");
+                        _suppressedErrors = 0;
+                    }
+                    sb.AppendLine("-- last stages: " + BreadcrumbLine());
 
-                Append(_exceptionPath, sb.ToString());
+                    Append(_exceptionPath, sb.ToString());
+                }
 
                 if (mentionsDino && DinoPlugin.Log != null)
                 {

@@ -236,13 +236,13 @@ namespace DinoValheim
             }
             // Duration has a floor of 1 s, and a negative percent is treated as 0. At 25 percent
             // and 300 s, the multiplier is 1.25 and the tooltip reads "+25% stamina regeneration
-            // for 5 min".
+            // for 5 min"; a duration that is not whole minutes reads in seconds, such as "for 90 s".
             float seconds = Mathf.Max(1f, DinoPlugin.PetBuffSeconds.Value);
             float percent = Mathf.Max(0f, DinoPlugin.PetBuffStaminaPercent.Value);
             template.m_ttl = seconds;
             template.m_staminaRegenMultiplier = 1f + percent * 0.01f;
             template.m_tooltip = "+" + Mathf.RoundToInt(percent) + "% stamina regeneration for " +
-                Mathf.RoundToInt(seconds / 60f) + " min";
+                (seconds % 60f == 0f ? Mathf.RoundToInt(seconds / 60f) + " min" : Mathf.RoundToInt(seconds) + " s");
             man.AddStatusEffect(template, true);
         }
 

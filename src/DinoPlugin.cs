@@ -516,7 +516,7 @@ namespace DinoValheim
         {
             var sb = new StringBuilder();
             foreach (var c in go.GetComponents<Component>())
-                sb.Append(c == null ? "NULL," : c.GetType().Name).Append(',');
+                sb.Append(c == null ? "NULL" : c.GetType().Name).Append(',');
             return sb.ToString();
         }
 

@@ -125,8 +125,9 @@ namespace DinoValheim
             if (mat != null)
             {
                 mat.name = "BabyDinoMat";
-                // Each float and colour property is reset to its shader default so values
-                // inherited from the donor do not carry over.
+                // Each float, colour and vector property is reset to its shader default so values
+                // inherited from the donor do not carry over. Vectors go through SetVector, since
+                // SetColor would convert them as colours in linear colour space.
                 int propCount = mat.shader.GetPropertyCount();
                 for (int i = 0; i < propCount; i++)
                 {
@@ -134,8 +135,10 @@ namespace DinoValheim
                     var pn = mat.shader.GetPropertyName(i);
                     if (pt == UnityEngine.Rendering.ShaderPropertyType.Float || pt == UnityEngine.Rendering.ShaderPropertyType.Range)
                         mat.SetFloat(pn, mat.shader.GetPropertyDefaultFloatValue(i));
-                    else if (pt == UnityEngine.Rendering.ShaderPropertyType.Color || pt == UnityEngine.Rendering.ShaderPropertyType.Vector)
+                    else if (pt == UnityEngine.Rendering.ShaderPropertyType.Color)
                         mat.SetColor(pn, mat.shader.GetPropertyDefaultVectorValue(i));
+                    else if (pt == UnityEngine.Rendering.ShaderPropertyType.Vector)
+                        mat.SetVector(pn, mat.shader.GetPropertyDefaultVectorValue(i));
                 }
                 mat.mainTexture = tex;
 

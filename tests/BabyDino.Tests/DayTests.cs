@@ -58,6 +58,10 @@ namespace BabyDino.Tests
             int greet = output.IndexOf("] [dbg] hello: BabyDino(Clone) greets BabyDino(Clone)");
             Assert.True(greet > 0, output);
             Assert.True(output.IndexOf("] [dbg] hello: BabyDino(Clone) waves back at BabyDino(Clone)", greet) > greet);
+
+            // With three, each hello is answered at most once by each of the other two, and old ones never.
+            string three = Run("wait 400", Dino(("SpawnDistance", 40), ("MaxDinos", 3), ("CuriosityCreatureChance", 100), ("CuriosityRange", 60)), verbose: true);
+            Assert.InRange(three.All("waves back at").Count(), 1, 2 * three.All("greets BabyDino").Count());
         }
 
         [Fact]
