@@ -200,9 +200,9 @@ namespace DinoValheim
                 float r = Random.value;
                 // With one roll r: below 0.15 sits (15 %), below 0.55 idles (40 %), otherwise
                 // waits 1 to 2.5 s (45 %).
-                if (r < MaxWadeDepth) yield return Sit();
+                if (r < 0.15f) yield return Sit();
                 else if (r < 0.55f) yield return Idle();
-                else yield return Wait(Random.Range(1f, ShortLeg));
+                else yield return Wait(Random.Range(1f, 2.5f));
             }
         }
 
@@ -276,7 +276,7 @@ namespace DinoValheim
             // get up, then a small stretch
             rig.PlayOnce("wake up", 0.12f);
             yield return Wait(0.95f);
-            rig.PlayOnce("idle stretch", SplashScaleEnter);
+            rig.PlayOnce("idle stretch", 0.35f);
             MaybeSound(0.5f);
             yield return Wait(1.2f);
         }
@@ -381,16 +381,16 @@ namespace DinoValheim
             if (HorizontalDistance(at) > InspectStopDistance + 1.5f) yield break;
             FaceToward(at);
 
-            rig.PlayLoop("idle2", MaxWadeDepth);
-            MaybeSound(SplashScaleEnter);
+            rig.PlayLoop("idle2", DinoAnimator.DefaultFade);
+            MaybeSound(0.35f);
 
             yield return Wait(Random.Range(1.6f, 3f));
 
             if (HelloPending) yield break;
 
-            if (Random.value < SplashScaleEnter)
+            if (Random.value < 0.35f)
             {
-                rig.PlayLoop("idle hop", MaxWadeDepth);
+                rig.PlayLoop("idle hop", DinoAnimator.DefaultFade);
                 rig.PlayRandomSound();
                 yield return Wait(1.4f);
             }
@@ -405,16 +405,16 @@ namespace DinoValheim
             // Times out after 25 s and arrives within 0.3 m. The negative margin lets the ground
             // ahead lie up to the puddle depth below the water level; for a depth of 0.15 and a
             // water level of 30, ground below 29.85 ends the walk.
-            yield return GoTo(spot, ShortLeg * 10f, SleepDownFade, -depth, true);
+            yield return GoTo(spot, 25f, 0.3f, -depth, true);
             if (HelloPending) yield break;
             // More than 2.5 m short means the walk gave up (stuck, timed out or blocked), so there
             // is no play.
-            if (HorizontalDistance(spot) > ShortLeg) yield break;
+            if (HorizontalDistance(spot) > 2.5f) yield break;
 
             // Plays only when wading. Swimming or dry ground skips straight to the shake-off.
             if (character.InWater() && !character.IsSwimming())
             {
-                rig.PlayLoop("puddle play", MaxWadeDepth);
+                rig.PlayLoop("puddle play", DinoAnimator.DefaultFade);
                 Splash(true);
 
                 float minSecs = Mathf.Max(0f, DinoPlugin.PuddlePlaySecondsMin.Value);
@@ -465,7 +465,7 @@ namespace DinoValheim
             // is standing in.
             yield return GoTo(dry, 12f, ArriveDistance, -depth, true);
             if (HelloPending) yield break;
-            rig.PlayOnce("shake off", SplashScaleHop);
+            rig.PlayOnce("shake off", 0.2f);
             MaybeSound(0.3f);
             yield return Wait(1.3f);
         }
@@ -478,7 +478,7 @@ namespace DinoValheim
             if (!TryGetLivePosition(fire != null ? fire.transform : null, out var at)) yield break;
             DinoLog.Debug("fire: " + gameObject.name + " warming up at " + at.ToString("F1") + " (coldness " + Coldness().ToString("F1") + ")");
 
-            yield return GoTo(at, ShortLeg * 10f, FireSitDistance);
+            yield return GoTo(at, 25f, FireSitDistance);
             if (HelloPending) yield break;
             if (HorizontalDistance(at) > FireSitDistance + 1.5f) yield break;
             // Checked again after the walk.
@@ -491,7 +491,7 @@ namespace DinoValheim
             float min = Mathf.Max(1f, DinoPlugin.FireWarmSecondsMin.Value);
             float max = Mathf.Max(min, DinoPlugin.FireWarmSecondsMax.Value);
             float until = Time.time + Random.Range(min, max);
-            rig.PlayLoop(Random.value < 0.5f ? "sit idle" : "sit idle2", MaxWadeDepth);
+            rig.PlayLoop(Random.value < 0.5f ? "sit idle" : "sit idle2", DinoAnimator.DefaultFade);
             MaybeSound(0.3f);
             bool wentOut = false;
             while (Time.time < until)
@@ -513,7 +513,7 @@ namespace DinoValheim
                 if (TryGetLivePosition(fire != null ? fire.transform : null, out at))
                 {
                     FaceToward(at);
-                    rig.PlayLoop("idle look", MaxWadeDepth);
+                    rig.PlayLoop("idle look", DinoAnimator.DefaultFade);
                     MaybeSound(0.4f);
                     yield return Wait(2f);
                 }
@@ -595,7 +595,7 @@ namespace DinoValheim
         private IEnumerator Idle()
         {
             DinoGuard.Stage("brain: idle");
-            rig.PlayLoop(IdleClips[Random.Range(0, IdleClips.Length)], MaxWadeDepth);
+            rig.PlayLoop(IdleClips[Random.Range(0, IdleClips.Length)], DinoAnimator.DefaultFade);
             MaybeSound(0.25f);
             yield return Wait(Random.Range(3f, 6f));
         }
@@ -607,7 +607,7 @@ namespace DinoValheim
             rig.PlayOnce("sit down", 0.12f);
             yield return Wait(0.4f);
             if (HelloPending) yield break;
-            rig.PlayLoop(Random.value < 0.5f ? "sit idle" : "sit idle2", MaxWadeDepth);
+            rig.PlayLoop(Random.value < 0.5f ? "sit idle" : "sit idle2", DinoAnimator.DefaultFade);
             yield return Wait(Random.Range(6f, 12f));
             if (HelloPending) yield break;
             if (!PetActive && !HelloPending)
@@ -635,7 +635,7 @@ namespace DinoValheim
         private IEnumerator Forage(Pickable pickable)
         {
             if (pickable == null) yield break;
-            yield return GoTo(pickable.transform.position, ShortLeg * 10f);
+            yield return GoTo(pickable.transform.position, 25f);
             if (HelloPending) yield break;
             // The bush can be destroyed during the walk; Unity's null check catches that.
             if (pickable == null) yield break;
@@ -643,8 +643,8 @@ namespace DinoValheim
             // further away picks nothing.
             if (Vector3.Distance(transform.position, pickable.transform.position) > ForageReach) yield break;
             if (!TryHarvest(pickable)) yield break;
-            rig.PlayLoop("idle2", MaxWadeDepth);
-            MaybeSound(SplashScaleEnter);
+            rig.PlayLoop("idle2", DinoAnimator.DefaultFade);
+            MaybeSound(0.35f);
             yield return Wait(1.2f);
         }
 
@@ -688,7 +688,7 @@ namespace DinoValheim
             // The cooldown starts only after a berry was actually dropped. A failed walk leaves
             // the gift open for the next pass.
             nextGiftTime = Time.time + GiftCooldown;
-            rig.PlayOnce("wave", MaxWadeDepth);
+            rig.PlayOnce("wave", DinoAnimator.DefaultFade);
             rig.PlayRandomSound();
             yield return Wait(1.6f);
         }
@@ -713,7 +713,7 @@ namespace DinoValheim
                     character.SetLookDir(toTarget.normalized, 0f);
             }
 
-            rig.PlayOnce("wave", MaxWadeDepth);
+            rig.PlayOnce("wave", DinoAnimator.DefaultFade);
             rig.PlayRandomSound();
             yield return Wait(1.7f);
 
@@ -736,7 +736,7 @@ namespace DinoValheim
 
             FaceToward(otherPos);
             DinoLog.Debug("hello: " + gameObject.name + " greets " + (other != null ? other.gameObject.name : "?") + " at " + transform.position.ToString("F1"));
-            rig.PlayOnce("wave", MaxWadeDepth);
+            rig.PlayOnce("wave", DinoAnimator.DefaultFade);
             rig.PlayRandomSound();
             BumpHello();
             yield return Wait(1.7f);
@@ -746,7 +746,7 @@ namespace DinoValheim
                 && HorizontalDistance(otherPos) <= 5.2f && Random.value < 0.6f)
             {
                 FaceToward(otherPos);
-                rig.PlayLoop("idle hop", MaxWadeDepth);
+                rig.PlayLoop("idle hop", DinoAnimator.DefaultFade);
                 MaybeSound(0.4f);
                 yield return Wait(1.4f);
             }
@@ -773,7 +773,7 @@ namespace DinoValheim
 
             DinoLog.Debug("hello: " + gameObject.name + " waves back at " + (greeter != null ? greeter.gameObject.name : "?"));
             FaceToward(greeterPos);
-            rig.PlayOnce("wave", MaxWadeDepth);
+            rig.PlayOnce("wave", DinoAnimator.DefaultFade);
             rig.PlayRandomSound();
             yield return Wait(1.5f);
         }
@@ -899,7 +899,7 @@ namespace DinoValheim
                     if (Time.time >= nextClip)
                     {
                         nextClip = Time.time + Random.Range(2.5f, 4.5f);
-                        rig.PlayLoop(Random.value < 0.5f ? "idle hop" : "idle", MaxWadeDepth);
+                        rig.PlayLoop(Random.value < 0.5f ? "idle hop" : "idle", DinoAnimator.DefaultFade);
                     }
                 }
                 else
@@ -910,7 +910,7 @@ namespace DinoValheim
                     {
                         moving = true;
                         followingRun = wantRun;
-                        rig.PlayLoop(wantRun ? "run" : "walk", MaxWadeDepth);
+                        rig.PlayLoop(wantRun ? "run" : "walk", DinoAnimator.DefaultFade);
                     }
                     // ApplySpeeds reads moveRun, so the follow gait has to be stored there before
                     // stepping.
@@ -924,8 +924,8 @@ namespace DinoValheim
                 yield return null;
             }
             StopMoving();
-            rig.PlayLoop("idle2", MaxWadeDepth);
-            MaybeSound(SplashScaleEnter);
+            rig.PlayLoop("idle2", DinoAnimator.DefaultFade);
+            MaybeSound(0.35f);
             yield return Wait(1.5f);
         }
 
@@ -956,7 +956,7 @@ namespace DinoValheim
             // Example: with a run distance of 10, a 12 m leg is run and a 9 m leg is walked, all
             // the way.
             moveRun = distance > DinoPlugin.RunDistance.Value;
-            rig.PlayLoop(moveRun ? "run" : "walk", MaxWadeDepth);
+            rig.PlayLoop(moveRun ? "run" : "walk", DinoAnimator.DefaultFade);
         }
 
         // Applies the configured speeds and the gait picked for this leg.
@@ -1459,7 +1459,7 @@ namespace DinoValheim
                     // Sixteen probes in all: 2.5 m out, then 5 m out, in 45° steps, starting
                     // directly away from the water.
                     Vector3 dir = Quaternion.Euler(0f, baseYaw + i * 45f, 0f) * Vector3.forward;
-                    Vector3 p = transform.position + dir * (ShortLeg * ring);
+                    Vector3 p = transform.position + dir * (2.5f * ring);
                     if (GroundOk(p, out Vector3 ground)) { result = ground; return true; }
                 }
             }
@@ -1547,7 +1547,7 @@ namespace DinoValheim
             }
             var rb = one.GetComponent<Rigidbody>();
             if (rb != null)
-                rb.linearVelocity = Vector3.up * ShortLeg; // a little hop so it is seen landing
+                rb.linearVelocity = Vector3.up * 2.5f; // a little hop so it is seen landing
             return true;
         }
 
