@@ -85,7 +85,7 @@ namespace DinoValheim
             nview = GetComponent<ZNetView>();
             body = GetComponent<Rigidbody>();
             // pets arrive as an RPC; only the owner acts on them
-            if (nview != null) nview.Register<long>("DinoPet", RPC_Pet);
+            if (nview != null) nview.Register<long>(DinoPet.PetRpc, RPC_Pet);
         }
 
         /// <summary>
@@ -868,7 +868,7 @@ namespace DinoValheim
 
             // count the pets on the ZDO
             if (nview.GetZDO() is { } postZdo)
-                postZdo.Set("dv_love", postZdo.GetInt("dv_love", 0) + 1);
+                postZdo.Set(DinoPet.LoveKey, postZdo.GetInt(DinoPet.LoveKey, 0) + 1);
         }
 
         private IEnumerator PetFollow()
@@ -891,7 +891,7 @@ namespace DinoValheim
                 float dist = toP.magnitude;
                 if (dist > PetLeash) { StopMoving(); yield break; }
 
-                if (dist <= 2f)
+                if (dist <= FollowStop)
                 {
                     // close enough: stop and idle facing the player
                     if (moving) { moving = false; followingRun = false; StopMoving(); }
@@ -905,7 +905,7 @@ namespace DinoValheim
                 else
                 {
                     // walk/run switch with hysteresis so it does not flicker
-                    bool wantRun = followingRun ? dist > 5f : dist > 8f;
+                    bool wantRun = followingRun ? dist > FollowRunToWalk : dist > FollowWalkToRun;
                     if (!moving || wantRun != followingRun)
                     {
                         moving = true;
@@ -916,7 +916,7 @@ namespace DinoValheim
                     // stepping.
                     moveRun = followingRun;
                     Vector3 dir = toP / Mathf.Max(dist, 0.001f);
-                    if (StepToward(pp, dir, dist, 2f, false))
+                    if (StepToward(pp, dir, dist, FollowStop, false))
                         MoveToward(dir);
                     // the follow ends when he would have to swim or wade too deep
                     if (character.IsSwimming() || LiquidDepth > MaxWadeDepth) { StopMoving(); yield break; }

@@ -92,7 +92,7 @@ namespace DinoValheim
             AppDomain.CurrentDomain.FirstChanceException += OnFirstChanceException;
 
             Stage("plugin awake");
-            Append(_exceptionPath, Environment.NewLine + "=== BabyDino 0.16.0" +
+            Append(_exceptionPath, Environment.NewLine + "=== BabyDino " + DinoPlugin.PluginVersion +
                 " loaded " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ===");
 
             if (DinoPlugin.Log != null)

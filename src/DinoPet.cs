@@ -59,7 +59,7 @@ namespace DinoValheim
 
         public string GetHoverText()
         {
-            string name = Loc("$creature_babydino");
+            string name = Loc(DinoRegistry.NameToken);
             if (!DinoPlugin.PettingEnabled.Value)
             {
                 return name;
@@ -69,7 +69,7 @@ namespace DinoValheim
 
         public string GetHoverName()
         {
-            return Loc("$creature_babydino");
+            return Loc(DinoRegistry.NameToken);
         }
 
         static string Loc(string token)

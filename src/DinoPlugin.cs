@@ -194,7 +194,7 @@ namespace DinoValheim
             {
                 // A failure here only costs the display name; the rest of Awake still runs.
                 var loc = LocalizationManager.Instance.GetLocalization();
-                loc.AddTranslation("English", "$creature_babydino", "Little Baby Dino");
+                loc.AddTranslation("English", DinoRegistry.NameToken, DinoRegistry.DisplayName);
             }
             catch (System.Exception e)
             {
@@ -318,7 +318,7 @@ namespace DinoValheim
                 var humanoid = proto.GetComponent<Humanoid>();
                 if (humanoid != null)
                 {
-                    humanoid.m_name = "$creature_babydino";
+                    humanoid.m_name = DinoRegistry.NameToken;
                     // A million hit points, so in practice he cannot be killed.
                     humanoid.m_health = 1000000f;            // indestructible
                     humanoid.m_walkSpeed = WalkSpeed.Value;  // tuned to the asset's walk clip
@@ -363,7 +363,7 @@ namespace DinoValheim
 
                 var creatureConfig = new CreatureConfig
                 {
-                    Name = "$creature_babydino",
+                    Name = DinoRegistry.NameToken,
                     Faction = Character.Faction.AnimalsVeg
                 };
                 var spawn = new SpawnConfig

@@ -267,7 +267,7 @@ namespace DinoValheim
             return bind;
         }
 
-        public void PlayLoop(string name, float fade = 0.15f) { if (Driver != null) Driver.Play(name, true, fade); }
+        public void PlayLoop(string name, float fade = DinoAnimator.DefaultFade) { if (Driver != null) Driver.Play(name, true, fade); }
         public void PlayOnce(string name, float fade = 0.20f) { if (Driver != null) Driver.Play(name, false, fade); }
 
         public void PlayRandomSound()
