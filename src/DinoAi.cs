@@ -32,8 +32,7 @@ public class DinoAI : BaseAI
         // The path agent decides whether the route may lead through water.
         m_pathAgentType = mayWade ? Pathfinding.AgentType.Humanoid : Pathfinding.AgentType.HumanoidAvoidWater;
 
-        var finished = MoveTo(Time.deltaTime, point, arrive, run);
-        return finished;
+        return MoveTo(Time.deltaTime, point, arrive, run);
     }
 }
 

@@ -147,7 +147,7 @@ namespace DinoValheim
                 string atlasProp = null;
                 var texProps = mat.GetTexturePropertyNames();
                 foreach (var tp in texProps)
-                    if (mat.GetTexture(tp) == (Texture)tex) { atlasProp = tp; break; }
+                    if (mat.GetTexture(tp) == tex) { atlasProp = tp; break; }
                 foreach (var tp in texProps)
                     if (tp != atlasProp && mat.HasProperty(tp)) mat.SetTexture(tp, null);
 
